@@ -1,0 +1,9 @@
+namespace AutoMate.Logging.Entry
+{
+    public class AuditEventEntry : Entry.EventEntry
+    {
+        public AuditEventEntry()
+        {
+        }
+    }
+}
