@@ -317,7 +317,7 @@ namespace AutoMate.Logging.Targets
 
         public override void Write(EventEntry theEntry)
         {
-            WriteCSVString(theEntry.ToCSVString());
+            WriteCSVString(theEntry.ToCSVString() + Environment.NewLine);
         }
 
         public override void WriteBuffer(List<EventEntry> entries)
@@ -337,14 +337,21 @@ namespace AutoMate.Logging.Targets
                        System.Security.AccessControl.FileSystemRights rights,
                        System.Security.AccessControl.AccessControlType controlType)
         {
-            // Get a FileSecurity object that represents the 
-            // current security settings.
-            var fSecurity = File.GetAccessControl(fileName);
+            try
+            {
+                // Get a FileSecurity object that represents the 
+                // current security settings.
+                var fSecurity = File.GetAccessControl(fileName);
 
-            // Add the FileSystemAccessRule to the security settings. 
-            fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, rights, controlType));
-            // Set the new access settings.
-            File.SetAccessControl(fileName, fSecurity);
+                // Add the FileSystemAccessRule to the security settings. 
+                fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, rights, controlType));
+                // Set the new access settings.
+                File.SetAccessControl(fileName, fSecurity);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // No Windows ACLs on this platform (Mono on Linux): the file is left as it is
+            }
         }
     }
 }

@@ -9,8 +9,8 @@ namespace AutoMate.Logging.Targets
         public DebugConsoleLoggingTarget()
             : base(string.Empty, null)
         {
-            LogType = AutoMate.Constructs.v11.LogTargetType.Debug_Console;
-            CacheMetric = Constructs.v11.CacheMetricType.None;
+            LogType = LogTargetType.Debug_Console;
+            CacheMetric = CacheMetricType.None;
         }
 
         public override void Write(EventEntry theEntry)

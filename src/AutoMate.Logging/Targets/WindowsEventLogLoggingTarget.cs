@@ -1,5 +1,4 @@
 using System;
-using AutoMate.Constructs.v11;
 using AutoMate.Logging.Entry;
 using System.Diagnostics;
 

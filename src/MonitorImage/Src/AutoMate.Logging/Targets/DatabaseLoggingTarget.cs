@@ -21,7 +21,7 @@ namespace AutoMate.Logging.Targets
 
         public DatabaseLoggingTarget(DatabaseServerType theServerType, string theConnectionString)
         {
-            LogType = AutoMate.Constructs.v11.LogTargetType.Database;
+            LogType = LogTargetType.Database;
             ServerType = theServerType;
             ConnectionString = theConnectionString;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
-using AutoMate.Constructs.v11;
 using AutoMate.Logging.Entry;
 
 namespace AutoMate.Logging.Targets
