@@ -22,5 +22,20 @@ namespace AutoMate.Logging.Tests
             Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}Z," + Environment.MachineName + ",first$", lines[0]);
             Assert.EndsWith("," + Environment.MachineName + ",\"second, with comma\"", lines[1]);
         }
+
+        [Fact]
+        public void NamedLogsKeepTheirFirstFileAndIgnoreCase()
+        {
+            var folder = TestFolder.Create();
+            var first = Path.Combine(folder, "named.log");
+            var second = Path.Combine(folder, "again.log");
+            ApplicationDebugLog.RegisterDebugLog("Named", first);
+            ApplicationDebugLog.RegisterDebugLog("NAMED", second);
+            ApplicationDebugLog.Write("to named", EntrySeverity.Info, "named");
+            ApplicationDebugLog.Write("to nobody", EntrySeverity.Info, "NeverRegistered");
+
+            Assert.EndsWith(",to named", Assert.Single(File.ReadAllLines(first, Encoding.Unicode)));
+            Assert.Equal(new[] { first }, Directory.GetFiles(folder));
+        }
     }
 }
