@@ -194,14 +194,17 @@ namespace AutoMate.Logging.Targets
                 case TaskEventEntry.TaskLogEventType.TaskEndedUnknown:
                     break;
                 case TaskEventEntry.TaskLogEventType.StepStart:
+                    FinalQueryToQueue = InsertQueryStringForStepStart(theEntry);
                     break;
                 case TaskEventEntry.TaskLogEventType.StepEndSuccess:
                 case TaskEventEntry.TaskLogEventType.StepEndFail:
                 case TaskEventEntry.TaskLogEventType.StepEndStop:
                 case TaskEventEntry.TaskLogEventType.StepEndAbort:
+                    FinalQueryToQueue = InsertQueryStringForStepEnd(theEntry);
                     break;
                 case TaskEventEntry.TaskLogEventType.StepDetail:
                 case TaskEventEntry.TaskLogEventType.StepInfo:
+                    FinalQueryToQueue = InsertQueryStringForStepMessage(theEntry);
                     break;
                 case TaskEventEntry.TaskLogEventType.StepInfoExtended:
                     FinalQueryToQueue = InsertQueryStringForStepMessageExtended(theEntry);
