@@ -58,16 +58,12 @@ namespace AutoMate.Logging.Targets
 
             TableNames[TableTypes.StepMessages] = "stepmessages";
             TableDefinitions[TableTypes.StepMessages] = new string[] {"CREATE TABLE " + TableNames[TableTypes.StepMessages] +" ("
-                 + "recordid integer AUTO_INCREMENT PRIMARY KEY, taskname varchar(50) character set utf8 DEFAULT '' NOT NULL, "
-                 + "taskid varchar(50) DEFAULT '' NOT NULL, "
+                 + "messageid integer AUTO_INCREMENT PRIMARY KEY, "
+                 + "eventdatetime datetime NOT NULL, "
+                 + "message text character set utf8, "
+                 + "runningstepid varchar(50) DEFAULT '' NOT NULL, "
                  + "runningtaskid varchar(50) DEFAULT '' NOT NULL, "
-                 + "taskfile text character set utf8, "
-                 + "tasktag text character set utf8, "
-                 + "stepnumber integer DEFAULT 0 NOT NULL, "
-                 + "steptag text character set utf8, "
-                 + "refevent integer NOT NULL, "
-                 + "INDEX IDXTASKS_REFEVENT(REFEVENT), "
-                 + "INDEX IDXTASKS_TASKNAME(TASKNAME))"
+                 + "INDEX IDXSTEPMESSAGES_RUNNINGTASKID(RUNNINGTASKID))"
                  };
         }
 

@@ -64,6 +64,20 @@ namespace AutoMate.Logging.Targets
                 afterParams.Add(q);
             }
             TableDefinitions[TableTypes.Tasks] = afterParams.ToArray();
+
+            TableNames[TableTypes.StepMessages] = "stepmessages";
+            afterParams = new System.Collections.Generic.List<string>();
+            afterParams.Add("CREATE TABLE " + TableNames[TableTypes.StepMessages] + " ("
+                + "messageid integer PRIMARY KEY, eventdatetime timestamp NOT NULL, "
+                + "message clob, "
+                + "runningstepid varchar(50), "
+                + "runningtaskid varchar(50))"
+                );
+            foreach (string q in GetQueriesForOracleIdentityColumn(TableNames[TableTypes.StepMessages], "messageid"))
+            {
+                afterParams.Add(q);
+            }
+            TableDefinitions[TableTypes.StepMessages] = afterParams.ToArray();
         }
 
         /// <summary>

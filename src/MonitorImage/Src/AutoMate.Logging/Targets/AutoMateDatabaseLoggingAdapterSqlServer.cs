@@ -50,15 +50,11 @@ namespace AutoMate.Logging.Targets
             TableNames[TableTypes.StepMessages] = "stepmessages";
             TableDefinitions[TableTypes.StepMessages] = new string[] {"CREATE TABLE " + TableNames[TableTypes.StepMessages] +
                 "("
-                 + "recordid integer IDENTITY(1, 1) PRIMARY KEY, "
-                 + "taskname varchar(50) DEFAULT '' NOT NULL, "
-                 + "taskid varchar(50) DEFAULT '' NOT NULL, "
-                 + "runningtaskid varchar(50) DEFAULT '' NOT NULL, "
-                 + "taskfile ntext DEFAULT '' NOT NULL, "
-                 + "tasktag ntext DEFAULT '' NOT NULL, "
-                 + "stepnumber integer DEFAULT 0 NOT NULL, "
-                 + "steptag ntext, "
-                 + "refevent integer NOT NULL)"
+                 + "messageid integer IDENTITY(1, 1) PRIMARY KEY, "
+                 + "eventdatetime datetime NOT NULL, "
+                 + "message ntext DEFAULT '' NOT NULL, "
+                 + "runningstepid varchar(50) DEFAULT '' NOT NULL, "
+                 + "runningtaskid varchar(50) DEFAULT '' NOT NULL)"
             };
 
         }
