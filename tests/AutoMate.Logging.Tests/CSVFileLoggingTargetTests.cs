@@ -127,5 +127,21 @@ namespace AutoMate.Logging.Tests
             Assert.Equal(6, ReadLines(path).Length);
             engine.Shutdown();
         }
+
+        [Fact]
+        public void ObfuscatedEntriesAreOneBase64LineEach()
+        {
+            var path = Path.Combine(TestFolder.Create(), "task.log");
+            var entries = new[] { "direct", "cached, first", "cached, second" }.Select(message => new TaskEventEntry { TaskName = "Task", Message = message }).ToArray();
+            var direct = new LoggingEngine(new TaskEventsCSVFileLoggingTarget(path) { ObfuscateEntries = true });
+            direct.Write(entries[0]);
+            direct.Shutdown();
+            var cached = new LoggingEngine(new TaskEventsCSVFileLoggingTarget(path) { ObfuscateEntries = true, CacheMetric = CacheMetricType.NumberOfEntries, CacheThreshold = 10 });
+            cached.Write(entries[1]);
+            cached.Write(entries[2]);
+            cached.Shutdown();
+
+            Assert.Equal(entries.Select(entry => entry.ToCSVString()), ReadLines(path).Select(line => Encoding.Unicode.GetString(Convert.FromBase64String(line))));
+        }
     }
 }

@@ -317,7 +317,7 @@ namespace AutoMate.Logging.Targets
 
         public override void Write(EventEntry theEntry)
         {
-            WriteCSVString(theEntry.ToCSVString() + Environment.NewLine);
+            WriteCSVString(Obfuscate(theEntry.ToCSVString()) + Environment.NewLine);
         }
 
         public override void WriteBuffer(List<EventEntry> entries)
@@ -327,7 +327,7 @@ namespace AutoMate.Logging.Targets
             {
                 foreach (var ThisEntry in entries)
                 {
-                    csvBuilder.AppendLine(ThisEntry.ToCSVString());
+                    csvBuilder.AppendLine(Obfuscate(ThisEntry.ToCSVString()));
                 }
             }
             WriteCSVString(csvBuilder.ToString());
