@@ -62,8 +62,7 @@ namespace AutoMate.Logging.Targets
                  + "eventdatetime datetime NOT NULL, "
                  + "message text character set utf8, "
                  + "runningstepid varchar(50) DEFAULT '' NOT NULL, "
-                 + "runningtaskid varchar(50) DEFAULT '' NOT NULL, "
-                 + "INDEX IDXSTEPMESSAGES_RUNNINGTASKID(RUNNINGTASKID))"
+                 + "runningtaskid varchar(50) DEFAULT '' NOT NULL)"
                  };
         }
 
