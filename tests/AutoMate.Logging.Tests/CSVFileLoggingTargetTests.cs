@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using AutoMate.Logging.Entry;
 using AutoMate.Logging.Targets;
 using Xunit;
@@ -76,6 +77,21 @@ namespace AutoMate.Logging.Tests
             Assert.Equal(archived, File.ReadAllBytes(path + ".1"));
             Assert.EndsWith(",newest,,", Assert.Single(ReadLines(path)));
             Assert.Equal(new byte[] { 0xFF, 0xFE }, File.ReadAllBytes(path).Take(2));
+        }
+
+        [Fact]
+        public void ArchiveIntoAMissingFolderGivesUpAndKeepsTheLog()
+        {
+            var folder = TestFolder.Create();
+            var path = Path.Combine(folder, "task.log");
+            File.WriteAllText(path, new string('x', MaxFileSizeBytes), Encoding.Unicode);
+            var before = File.ReadAllBytes(path);
+            var target = new TaskEventsCSVFileLoggingTarget(path) { TrimSetting = CSVFileLoggingTarget.TrimType.Archive, MaxFileSize = 500, ArchivePath = Path.Combine(folder, "missing") };
+            var engine = new LoggingEngine(target);
+
+            Assert.True(Task.Run(() => engine.Write(new TaskEventEntry { TaskName = "Task", Message = "newest" })).Wait(TimeSpan.FromSeconds(10)));
+            engine.Shutdown();
+            Assert.Equal(before, File.ReadAllBytes(path));
         }
 
         [Fact]

@@ -200,6 +200,8 @@ namespace AutoMate.Logging.Targets
                     }
                     catch (IOException)
                     {
+                        // Only a taken name moves on to the next number; a missing or unusable folder fails the archive
+                        if (!File.Exists(ArchiveFileName)) throw;
                         ArchiveAttemptIndex++;
                     }
                 }
