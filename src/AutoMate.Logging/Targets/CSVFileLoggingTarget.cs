@@ -118,8 +118,8 @@ namespace AutoMate.Logging.Targets
                     // Check if this file is new...if we need to write the unicode magic number
                     if (m_LogFileStream.Length == 0)
                     {
-                        // This is the World SecurityIdentifier '[S-1-1-0]' which acts as 'Everyone'
-                        var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        // This is the built-in Administrators SecurityIdentifier '[S-1-5-32-544]', which LocalSystem belongs to
+                        var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                         AddFileSecurity(SettingsPath, sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
 
                         var preamble = Encoding.Unicode.GetPreamble();
