@@ -2,6 +2,7 @@
 // name: a small bridge over unixODBC (libodbc.so.2). Mono's own OdbcConnection.GetSchema("Tables")
 // fails, as its System.Data.dll lacks the ODBC metadata resource. It is compiled into
 // AutoMate.Logging only when not building on Windows.
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -17,6 +18,8 @@ namespace System.Data.Odbc
         internal const short SQL_HANDLE_STMT = 3;
         internal const short SQL_NTS = -3;
         internal const short SQL_C_WCHAR = -8;
+        internal const short SQL_WVARCHAR = -9;
+        internal const short SQL_PARAM_INPUT = 1;
         private const int SQL_ATTR_ODBC_VERSION = 200;
         private const int SQL_OV_ODBC3 = 3;
         internal const int SQL_ATTR_CURRENT_CATALOG = 109;
@@ -46,6 +49,10 @@ namespace System.Data.Odbc
         [DllImport(Library, CharSet = CharSet.Unicode)]
         internal static extern short SQLTablesW(IntPtr StatementHandle, string CatalogName, short NameLength1, string SchemaName, short NameLength2,
             string TableName, short NameLength3, string TableType, short NameLength4);
+
+        [DllImport(Library)]
+        internal static extern short SQLBindParameter(IntPtr StatementHandle, ushort ParameterNumber, short InputOutputType, short ValueType, short ParameterType,
+            IntPtr ColumnSize, short DecimalDigits, IntPtr ParameterValue, IntPtr BufferLength, IntPtr StrLenOrInd);
 
         [DllImport(Library)]
         internal static extern short SQLFetch(IntPtr StatementHandle);
@@ -172,17 +179,33 @@ namespace System.Data.Odbc
             m_Connection = Connection;
         }
 
+        public OdbcParameterCollection Parameters { get; } = new OdbcParameterCollection();
+
         private IntPtr Execute()
         {
             var statement = OdbcNative.Allocate(OdbcNative.SQL_HANDLE_STMT, m_Connection.m_Connection);
+            var values = new List<IntPtr>();
             try
             {
+                // each value is bound as null-terminated UTF-16 text to the ? marker of its position
+                foreach (object Value in Parameters)
+                {
+                    var text = Convert.ToString(Value);
+                    values.Add(Marshal.StringToHGlobalUni(text));
+                    OdbcNative.Check(OdbcNative.SQLBindParameter(statement, (ushort)values.Count, OdbcNative.SQL_PARAM_INPUT, OdbcNative.SQL_C_WCHAR, OdbcNative.SQL_WVARCHAR,
+                        (IntPtr)Math.Max(1, text.Length), 0, values[values.Count - 1], IntPtr.Zero, IntPtr.Zero), OdbcNative.SQL_HANDLE_STMT, statement);
+                }
                 OdbcNative.Check(OdbcNative.SQLExecDirectW(statement, m_CommandText, OdbcNative.SQL_NTS), OdbcNative.SQL_HANDLE_STMT, statement);
             }
             catch
             {
                 OdbcNative.SQLFreeHandle(OdbcNative.SQL_HANDLE_STMT, statement);
                 throw;
+            }
+            finally
+            {
+                foreach (var value in values)
+                    Marshal.FreeHGlobal(value);
             }
             return statement;
         }
@@ -195,6 +218,15 @@ namespace System.Data.Odbc
         public OdbcDataReader ExecuteReader()
         {
             return new OdbcDataReader(Execute());
+        }
+    }
+
+    // The values of a command's ? markers, in order
+    public sealed class OdbcParameterCollection : List<object>
+    {
+        public void AddWithValue(string ParameterName, object Value)
+        {
+            Add(Value);
         }
     }
 

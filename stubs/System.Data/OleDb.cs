@@ -3,6 +3,7 @@
 // compiled into AutoMate.Logging only when not building on Windows. As on Windows, a connection
 // string that names no Provider is refused with ArgumentException (the targets then fall back to
 // ODBC); one that names a Provider cannot be opened, as that provider is not registered.
+using System.Collections.Generic;
 using System.Data.Common;
 
 namespace System.Data.OleDb
@@ -36,6 +37,8 @@ namespace System.Data.OleDb
         {
         }
 
+        public OleDbParameterCollection Parameters { get; } = new OleDbParameterCollection();
+
         public void ExecuteNonQuery()
         {
             throw new InvalidOperationException("ExecuteNonQuery requires an open connection.");
@@ -44,6 +47,15 @@ namespace System.Data.OleDb
         public OleDbDataReader ExecuteReader()
         {
             throw new InvalidOperationException("ExecuteReader requires an open connection.");
+        }
+    }
+
+    // The values of a command's ? markers, in order
+    public sealed class OleDbParameterCollection : List<object>
+    {
+        public void AddWithValue(string ParameterName, object Value)
+        {
+            Add(Value);
         }
     }
 

@@ -56,6 +56,20 @@ namespace AutoMate.Logging.Tests
             }
         }
 
+        // A target whose session can lose the adapter's setup queries, as a reconnect does
+        private sealed class ReconnectingTarget : TaskEventsDatabaseLoggingTarget
+        {
+            public ReconnectingTarget(string ConnectionString)
+                : base(DatabaseServerType.Unknown, ConnectionString)
+            {
+            }
+
+            public void ResetSession()
+            {
+                ExecuteNonQuery("SET SESSION sql_mode=DEFAULT");
+            }
+        }
+
         private static TaskEventEntry StepEvent(TaskEventEntry.TaskLogEventType EventType, string Message)
         {
             return new TaskEventEntry { EventType = EventType, Message = Message, TaskName = "Task", TaskId = "task-1", InstanceId = "run-1", StepInstanceId = "step-1", StepNumber = 4 };
@@ -66,7 +80,7 @@ namespace AutoMate.Logging.Tests
         {
             using (var database = new TestDatabase())
             {
-                var target = new TaskEventsDatabaseLoggingTarget(DatabaseLoggingTarget.DatabaseServerType.Unknown, database.ConnectionString);
+                var target = new ReconnectingTarget(database.ConnectionString);
                 Assert.Equal(DatabaseLoggingTarget.DatabaseServerType.MySql, target.ServerType);
                 Assert.Empty(database.Query("SHOW TABLES"));
 
@@ -77,14 +91,16 @@ namespace AutoMate.Logging.Tests
                 var info = StepEvent(TaskEventEntry.TaskLogEventType.StepInfo, "it's a warning");
                 info.Severity = EntrySeverity.Warning;
                 engine.Write(info);
-                engine.Write(StepEvent(TaskEventEntry.TaskLogEventType.StepInfoExtended, "extended 'quoted' \\ text"));
+                // text keeps its quotes and backslashes whatever the session's sql_mode
+                target.ResetSession();
+                engine.Write(StepEvent(TaskEventEntry.TaskLogEventType.StepInfoExtended, @"copied to 'C:\Temp\', done"));
                 engine.Shutdown();
 
                 Assert.Equal(new[] { "162\t4\t0\trun-1\tstep-1", "163\t4\t1\trun-1\tstep-1" },
                     database.Query("SELECT eventcode, stepnumber, resultcode, runningtaskid, runningstepid FROM tasksexecevents ORDER BY eventid"));
                 Assert.Equal(new[] { "1000\t2\tit's a warning\tTask\ttask-1\trun-1\t4" },
                     database.Query("SELECT e.eventcode, e.eventtype, e.resulttext, t.taskname, t.taskid, t.runningtaskid, t.stepnumber FROM amevents e JOIN amtasks t ON t.refevent = e.eventid"));
-                Assert.Equal(new[] { "extended 'quoted' \\\\ text\tstep-1\trun-1\t" + info.EntryDateTime.ToString("yyyy-MM-dd") },
+                Assert.Equal(new[] { @"copied to 'C:\\Temp\\', done" + "\tstep-1\trun-1\t" + info.EntryDateTime.ToString("yyyy-MM-dd") },
                     database.Query("SELECT message, runningstepid, runningtaskid, DATE(eventdatetime) FROM stepmessages"));
             }
         }
@@ -97,9 +113,10 @@ namespace AutoMate.Logging.Tests
             {
                 foreach (TaskEventEntry.TaskLogEventType eventType in Enum.GetValues(typeof(TaskEventEntry.TaskLogEventType)))
                 {
-                    foreach (var insert in adapter.GetInsertQueryString(StepEvent(eventType, "message")) ?? new string[0])
+                    foreach (var insert in adapter.GetInsertQueryString(StepEvent(eventType, "message")) ?? new (string QueryString, string[] Parameters)[0])
                     {
-                        var match = Regex.Match(insert, @"^INSERT INTO (\w+) \(([^)]*)\)");
+                        Assert.Equal(insert.QueryString.Count(character => character == '?'), insert.Parameters.Length);
+                        var match = Regex.Match(insert.QueryString, @"^INSERT INTO (\w+) \(([^)]*)\)");
                         var table = adapter.TableNames.Single(name => name.Value == match.Groups[1].Value).Key;
                         var definition = string.Join(" ", adapter.TableDefinitions[table]);
                         foreach (var column in match.Groups[2].Value.Split(',').Select(column => column.Trim()))

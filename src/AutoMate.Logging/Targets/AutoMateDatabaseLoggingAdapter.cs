@@ -21,10 +21,11 @@ namespace AutoMate.Logging.Targets
             return DateTimeValue.ToString("yyyy-MM-dd HH:mm:ss.fff");
         }
 
+        // Values go to the database as command parameters; a missing one is stored as an empty string
         protected string CleanseDbString(string ToCleanse)
         {
-            if (ToCleanse == null) return ToCleanse;
-            return ToCleanse.Replace("'", "''");
+            if (ToCleanse == null) return string.Empty;
+            return ToCleanse;
         }
 
         public void CreateTablesIfNecessary(OdbcConnection connection)
@@ -172,9 +173,9 @@ namespace AutoMate.Logging.Targets
             return new string[] { };
         }
 
-        public virtual string[] GetInsertQueryString(TaskEventEntry theEntry)
+        public virtual (string QueryString, string[] Parameters)[] GetInsertQueryString(TaskEventEntry theEntry)
         {
-            string[] FinalQueryToQueue = null;
+            (string QueryString, string[] Parameters)[] FinalQueryToQueue = null;
             switch (theEntry.EventType)
             {
                 case TaskEventEntry.TaskLogEventType.Unknown:
@@ -215,83 +216,76 @@ namespace AutoMate.Logging.Targets
             return FinalQueryToQueue;
         }
 
-        protected virtual string[] InsertQueryStringForStepStart(TaskEventEntry theEntry)
+        protected virtual (string QueryString, string[] Parameters)[] InsertQueryStringForStepStart(TaskEventEntry theEntry)
         {
-            string[] queries = new string[1];
+            var queries = new (string, string[])[1];
             string columns = "EVENTCODE, EVENTDATETIME, STEPNUMBER, RUNNINGTASKID, RUNNINGSTEPID";
             string vals = string.Format(
-                "{0},'{1}',{2},'{3}','{4}'",
+                "{0},'{1}',{2},?,?",
                 EntryEventTypeToLegacyValue(theEntry.EventType),
                 DateTimeToString(theEntry.EntryDateTime),
-                theEntry.StepNumber,
-                CleanseDbString((theEntry).InstanceId),
-                CleanseDbString((theEntry).StepInstanceId)
+                theEntry.StepNumber
             );
-            queries[0] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals);
+            queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals),
+                new[] { CleanseDbString((theEntry).InstanceId), CleanseDbString((theEntry).StepInstanceId) });
             return queries;
         }
 
-        protected virtual string[] InsertQueryStringForStepEnd(TaskEventEntry theEntry)
+        protected virtual (string QueryString, string[] Parameters)[] InsertQueryStringForStepEnd(TaskEventEntry theEntry)
         {
-            string[] queries = new string[1];     
+            var queries = new (string, string[])[1];     
             string columns = "EVENTCODE, EVENTDATETIME, STEPNUMBER, DURATION, RESULTCODE, RUNNINGTASKID, RUNNINGSTEPID";
             string vals = string.Format(
-                "{0}, '{1}', {2}, {3}, {4}, '{5}', '{6}'",
+                "{0}, '{1}', {2}, {3}, {4}, ?, ?",
                 EntryEventTypeToLegacyValue(theEntry.EventType),
                 DateTimeToString(theEntry.EntryDateTime),
                 theEntry.StepNumber,
                 0,
-                EventEntryTypeToLegacyResultValue(theEntry.EventType),
-                CleanseDbString((theEntry).InstanceId),
-                CleanseDbString((theEntry).StepInstanceId)
+                EventEntryTypeToLegacyResultValue(theEntry.EventType)
             );
-            queries[0] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals);
+            queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals),
+                new[] { CleanseDbString((theEntry).InstanceId), CleanseDbString((theEntry).StepInstanceId) });
             return queries;
         }
 
-        protected virtual string[] InsertQueryStringForStepMessage(TaskEventEntry theEntry)
+        protected virtual (string QueryString, string[] Parameters)[] InsertQueryStringForStepMessage(TaskEventEntry theEntry)
         {
-            string[] queries = new string[2];
+            var queries = new (string, string[])[2];
             string columns = "EVENTCODE, EVENTDATETIME, USERTYPEMESSAGE, RESULTCODE, EVENTTYPE, REMOTE, RESULTTEXT";
             string vals = string.Format(
-            "{0},'{1}',{2},{3},{4},{5},'{6}'",
+            "{0},'{1}',{2},{3},{4},{5},?",
                 EntryEventTypeToLegacyValue(theEntry.Severity),
                 DateTimeToString(theEntry.EntryDateTime),
                 0,
                 0,
                 2,
-                0,
-                CleanseDbString(theEntry.Message)
+                0
             );
-            queries[0] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.AMEvents], columns, vals);
+            queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.AMEvents], columns, vals),
+                new[] { CleanseDbString(theEntry.Message) });
 
             columns = "REFEVENT, STEPNUMBER, TASKNAME, TASKFILE, TASKID, RUNNINGTASKID";
             vals = string.Format(
-                "LAST_INSERT_ID(),{1},'{2}','{3}','{4}','{5}'",
+                "LAST_INSERT_ID(),{1},?,?,?,?",
                 0,
-                theEntry.StepNumber,
-                CleanseDbString(theEntry.TaskName),
-                string.Empty,
-                CleanseDbString(theEntry.TaskId),
-                CleanseDbString((theEntry).InstanceId)
+                theEntry.StepNumber
             );
-            queries[1] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.Tasks], columns, vals);
+            queries[1] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.Tasks], columns, vals),
+                new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString((theEntry).InstanceId) });
             
             return queries;
         }
 
-        protected virtual string[] InsertQueryStringForStepMessageExtended(TaskEventEntry theEntry)
+        protected virtual (string QueryString, string[] Parameters)[] InsertQueryStringForStepMessageExtended(TaskEventEntry theEntry)
         {
-            string[] queries = new string[1];
+            var queries = new (string, string[])[1];
             string columns = "EVENTDATETIME, MESSAGE, RUNNINGSTEPID, RUNNINGTASKID";
             string vals = string.Format(
-                "'{0}','{1}', '{2}', '{3}'",
-                DateTimeToString(theEntry.EntryDateTime),
-                CleanseDbString(theEntry.Message),
-                CleanseDbString(theEntry.StepInstanceId),
-                CleanseDbString(theEntry.InstanceId)
+                "'{0}',?, ?, ?",
+                DateTimeToString(theEntry.EntryDateTime)
             );
-            queries[0] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.StepMessages], columns, vals);
+            queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.StepMessages], columns, vals),
+                new[] { CleanseDbString(theEntry.Message), CleanseDbString(theEntry.StepInstanceId), CleanseDbString(theEntry.InstanceId) });
             return queries;
         }
     }

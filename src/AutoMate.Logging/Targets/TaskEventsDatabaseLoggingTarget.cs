@@ -28,8 +28,8 @@ namespace AutoMate.Logging.Targets
                 var InsertQueryStrings = m_DatabaseAdapter.GetInsertQueryString(TaskEvent);
                 if (InsertQueryStrings != null)
                 {
-                    foreach (string QueryString in InsertQueryStrings)
-                        ExecuteNonQuery(QueryString);
+                    foreach (var InsertQuery in InsertQueryStrings)
+                        ExecuteNonQuery(InsertQuery.QueryString, InsertQuery.Parameters);
                 }
             }
         }

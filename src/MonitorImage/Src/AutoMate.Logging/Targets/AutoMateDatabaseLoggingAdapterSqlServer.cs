@@ -59,17 +59,18 @@ namespace AutoMate.Logging.Targets
 
         }
 
-        protected override string[] InsertQueryStringForStepMessage(TaskEventEntry theEntry)
+        protected override (string QueryString, string[] Parameters)[] InsertQueryStringForStepMessage(TaskEventEntry theEntry)
         {
-            var theInsert = new string[2];
+            var theInsert = new (string, string[])[2];
 
             var fields = "EVENTCODE, EVENTDATETIME, USERTYPEMESSAGE, RESULTCODE, EVENTTYPE, REMOTE, RESULTTEXT";
-            var values = string.Format("{0},'{1}',{2},{3},{4},{5},'{6}'", EntryEventTypeToLegacyValue(theEntry.Severity), DateTimeToString(theEntry.EntryDateTime), 0, 0, 2, 0, CleanseDbString(theEntry.Message));
-            theInsert[0] = string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[AutoMateDatabaseLoggingAdapter.TableTypes.AMEvents], fields, values);
+            var values = string.Format("{0},'{1}',{2},{3},{4},{5},?", EntryEventTypeToLegacyValue(theEntry.Severity), DateTimeToString(theEntry.EntryDateTime), 0, 0, 2, 0);
+            theInsert[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[AutoMateDatabaseLoggingAdapter.TableTypes.AMEvents], fields, values), new[] { CleanseDbString(theEntry.Message) });
 
             var fields2 = "REFEVENT, STEPNUMBER, TASKNAME, TASKFILE, TASKID, RUNNINGTASKID";
-            var values2 = string.Format("{1},'{2}','{3}','{4}','{5}'", 0, theEntry.StepNumber, CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString(theEntry.InstanceId));
-            theInsert[1] = string.Format("INSERT INTO {0} ({1}) SELECT IDENT_CURRENT('{2}'), {3};", TableNames[TableTypes.Tasks], fields2, TableNames[TableTypes.AMEvents], values2);
+            var values2 = string.Format("{1},?,?,?,?", 0, theEntry.StepNumber);
+            theInsert[1] = (string.Format("INSERT INTO {0} ({1}) SELECT IDENT_CURRENT('{2}'), {3};", TableNames[TableTypes.Tasks], fields2, TableNames[TableTypes.AMEvents], values2),
+                new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString(theEntry.InstanceId) });
 
             return theInsert;
         }

@@ -89,16 +89,21 @@ namespace AutoMate.Logging.Targets
             return hasRows;
         }
 
-        protected void ExecuteNonQuery(string queryString)
+        // Parameters are the values of the query's ? markers, in order
+        protected void ExecuteNonQuery(string queryString, params string[] Parameters)
         {
             if (theOdbcConnection != null)
             {
                 var odbcCommand = new OdbcCommand(queryString, theOdbcConnection);
+                foreach (string Parameter in Parameters)
+                    odbcCommand.Parameters.AddWithValue("?", Parameter);
                 odbcCommand.ExecuteNonQuery();
             }
             else if (theOleDbConnection != null)
             {
                 var oleDbCommand = new OleDbCommand(queryString, theOleDbConnection);
+                foreach (string Parameter in Parameters)
+                    oleDbCommand.Parameters.AddWithValue("?", Parameter);
                 oleDbCommand.ExecuteNonQuery();
             }
         }
