@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using AutoMate.Logging.Entry;
@@ -91,16 +92,25 @@ namespace AutoMate.Logging.Tests
                 var info = StepEvent(TaskEventEntry.TaskLogEventType.StepInfo, "it's a warning");
                 info.Severity = EntrySeverity.Warning;
                 engine.Write(info);
-                // text keeps its quotes and backslashes whatever the session's sql_mode
+                // text keeps its quotes and backslashes whatever the session's sql_mode, and dates the Gregorian calendar whatever the culture
                 target.ResetSession();
-                engine.Write(StepEvent(TaskEventEntry.TaskLogEventType.StepInfoExtended, @"copied to 'C:\Temp\', done"));
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                try
+                {
+                    engine.Write(StepEvent(TaskEventEntry.TaskLogEventType.StepInfoExtended, @"copied to 'C:\Temp\', done"));
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
                 engine.Shutdown();
 
                 Assert.Equal(new[] { "162\t4\t0\trun-1\tstep-1", "163\t4\t1\trun-1\tstep-1" },
                     database.Query("SELECT eventcode, stepnumber, resultcode, runningtaskid, runningstepid FROM tasksexecevents ORDER BY eventid"));
                 Assert.Equal(new[] { "1000\t2\tit's a warning\tTask\ttask-1\trun-1\t4" },
                     database.Query("SELECT e.eventcode, e.eventtype, e.resulttext, t.taskname, t.taskid, t.runningtaskid, t.stepnumber FROM amevents e JOIN amtasks t ON t.refevent = e.eventid"));
-                Assert.Equal(new[] { @"copied to 'C:\\Temp\\', done" + "\tstep-1\trun-1\t" + info.EntryDateTime.ToString("yyyy-MM-dd") },
+                Assert.Equal(new[] { @"copied to 'C:\\Temp\\', done" + "\tstep-1\trun-1\t" + info.EntryDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
                     database.Query("SELECT message, runningstepid, runningtaskid, DATE(eventdatetime) FROM stepmessages"));
             }
         }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
 using System.Data.OleDb;
+using System.Globalization;
 using System.Linq;
 
 // This class is for inheritance only
@@ -18,7 +19,7 @@ namespace AutoMate.Logging.Targets
 
         protected string DateTimeToString(DateTime DateTimeValue)
         {
-            return DateTimeValue.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            return DateTimeValue.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         // Values go to the database as command parameters; a missing one is stored as an empty string
