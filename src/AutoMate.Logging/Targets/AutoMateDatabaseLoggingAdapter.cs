@@ -63,15 +63,15 @@ namespace AutoMate.Logging.Targets
 
         protected bool DoesTableExist(OleDbConnection connection, string TableName)
         {
-            DataTable s = connection.GetSchema("Tables");
-            var tables = s.Rows.Cast<DataRow>().Where(x => x["TABLE_NAME"].ToString().ToLower() == TableName.ToLower()).ToList();
+            DataTable schema = connection.GetSchema("Tables");
+            var tables = schema.Rows.Cast<DataRow>().Where(x => x["TABLE_NAME"].ToString().ToLower() == TableName.ToLower()).ToList();
             return (tables.Count > 0);
         }
 
         protected bool DoesTableExist(OdbcConnection connection, string TableName)
         {
-            DataTable s = connection.GetSchema("Tables");
-            var tables = s.Rows.Cast<DataRow>().Where(x => x["TABLE_NAME"].ToString().ToLower() == TableName.ToLower()).ToList();
+            DataTable schema = connection.GetSchema("Tables");
+            var tables = schema.Rows.Cast<DataRow>().Where(x => x["TABLE_NAME"].ToString().ToLower() == TableName.ToLower()).ToList();
             return (tables.Count > 0);
         }
 

@@ -8,9 +8,9 @@ namespace AutoMate.Logging.Targets
         {
             TableNames[TableTypes.TaskExecEvents] = "tasksexecevents";
 
-            var afterParams = new System.Collections.Generic.List<string>();
+            var creationQueries = new System.Collections.Generic.List<string>();
 
-            afterParams.Add("CREATE TABLE " + TableNames[TableTypes.TaskExecEvents] + " ("
+            creationQueries.Add("CREATE TABLE " + TableNames[TableTypes.TaskExecEvents] + " ("
                 + "eventid integer PRIMARY KEY, eventcode integer NOT NULL, eventdatetime timestamp NOT NULL, "
                 + "runningtaskid varchar(50), "
                 + "runningstepid varchar(50), "
@@ -22,15 +22,15 @@ namespace AutoMate.Logging.Targets
             // in Oracle the identity column table creation has to be split into 3 different statements
             foreach (string q in GetQueriesForOracleIdentityColumn(TableNames[TableTypes.TaskExecEvents], "eventid"))
             {
-                afterParams.Add(q);
+                creationQueries.Add(q);
             }
 
-            TableDefinitions[TableTypes.TaskExecEvents] = afterParams.ToArray();
+            TableDefinitions[TableTypes.TaskExecEvents] = creationQueries.ToArray();
 
 
             TableNames[TableTypes.AMEvents] = "amevents";
-            afterParams = new System.Collections.Generic.List<string>();
-            afterParams.Add("CREATE TABLE " + TableNames[TableTypes.AMEvents] + " ("
+            creationQueries = new System.Collections.Generic.List<string>();
+            creationQueries.Add("CREATE TABLE " + TableNames[TableTypes.AMEvents] + " ("
                 + "eventid integer PRIMARY KEY, eventcode smallint NOT NULL, eventdatetime timestamp NOT NULL, "
                 + "usertypemessage smallint DEFAULT 0 NOT NULL, "
                 + "resultcode integer DEFAULT 0 NOT NULL, "
@@ -44,15 +44,15 @@ namespace AutoMate.Logging.Targets
                  );
             foreach (string q in GetQueriesForOracleIdentityColumn(TableNames[TableTypes.AMEvents], "eventid"))
             {
-                afterParams.Add(q);
+                creationQueries.Add(q);
             }
-            TableDefinitions[TableTypes.AMEvents] = afterParams.ToArray();
+            TableDefinitions[TableTypes.AMEvents] = creationQueries.ToArray();
 
 
   
             TableNames[TableTypes.Tasks] = "amtasks";
-            afterParams = new System.Collections.Generic.List<string>();
-            afterParams.Add(
+            creationQueries = new System.Collections.Generic.List<string>();
+            creationQueries.Add(
                 "CREATE TABLE " + TableNames[TableTypes.Tasks] + " ("
                 + "recordid integer PRIMARY KEY, taskname varchar(50), taskid varchar(50), runningtaskid varchar(50), taskfile clob, tasktag clob, "
                 + "stepnumber integer DEFAULT 0 NOT NULL, "
@@ -61,13 +61,13 @@ namespace AutoMate.Logging.Targets
                 );
             foreach (string q in GetQueriesForOracleIdentityColumn(TableNames[TableTypes.Tasks], "recordid"))
             {
-                afterParams.Add(q);
+                creationQueries.Add(q);
             }
-            TableDefinitions[TableTypes.Tasks] = afterParams.ToArray();
+            TableDefinitions[TableTypes.Tasks] = creationQueries.ToArray();
 
             TableNames[TableTypes.StepMessages] = "stepmessages";
-            afterParams = new System.Collections.Generic.List<string>();
-            afterParams.Add("CREATE TABLE " + TableNames[TableTypes.StepMessages] + " ("
+            creationQueries = new System.Collections.Generic.List<string>();
+            creationQueries.Add("CREATE TABLE " + TableNames[TableTypes.StepMessages] + " ("
                 + "messageid integer PRIMARY KEY, eventdatetime timestamp NOT NULL, "
                 + "message clob, "
                 + "runningstepid varchar(50), "
@@ -75,9 +75,9 @@ namespace AutoMate.Logging.Targets
                 );
             foreach (string q in GetQueriesForOracleIdentityColumn(TableNames[TableTypes.StepMessages], "messageid"))
             {
-                afterParams.Add(q);
+                creationQueries.Add(q);
             }
-            TableDefinitions[TableTypes.StepMessages] = afterParams.ToArray();
+            TableDefinitions[TableTypes.StepMessages] = creationQueries.ToArray();
         }
 
         /// <summary>

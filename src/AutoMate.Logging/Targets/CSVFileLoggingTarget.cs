@@ -112,15 +112,15 @@ namespace AutoMate.Logging.Targets
                     if (!Directory.Exists(FilePath))
                         Directory.CreateDirectory(FilePath);
                     // Open our file
-                    var SettingsPath = Path.Combine(FilePath, FileName);
-                    m_LogFileStream = FileUtilities.Open(SettingsPath, FileMode.OpenOrCreate, FileAccess.ReadWrite,FileShare.ReadWrite);
+                    var LogFilePath = Path.Combine(FilePath, FileName);
+                    m_LogFileStream = FileUtilities.Open(LogFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite,FileShare.ReadWrite);
 
                     // Check if this file is new...if we need to write the unicode magic number
                     if (m_LogFileStream.Length == 0)
                     {
                         // This is the built-in Administrators SecurityIdentifier '[S-1-5-32-544]', which LocalSystem belongs to
                         var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                        AddFileSecurity(SettingsPath, sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
+                        AddFileSecurity(LogFilePath, sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
 
                         var preamble = Encoding.Unicode.GetPreamble();
                         m_LogFileStream.Write(preamble, 0, preamble.Length);
