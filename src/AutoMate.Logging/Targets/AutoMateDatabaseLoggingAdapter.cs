@@ -38,7 +38,7 @@ namespace AutoMate.Logging.Targets
                     //these are create table statements realizing ODBC connection create might be worthless
                     foreach (var queryToRun in TableDefinitions[table.Key])
                     {
-                        OdbcCommand sCMD = new System.Data.Odbc.OdbcCommand(queryToRun, connection);
+                        OdbcCommand sCMD = new OdbcCommand(queryToRun, connection);
                         sCMD.ExecuteNonQuery();
                     }
                 }
@@ -54,7 +54,7 @@ namespace AutoMate.Logging.Targets
                     //these are create table statements realizing ODBC connection create might be worthless
                     foreach (var queryToRun in TableDefinitions[table.Key])
                     {
-                        OleDbCommand sCMD = new System.Data.OleDb.OleDbCommand(queryToRun, connection);
+                        OleDbCommand sCMD = new OleDbCommand(queryToRun, connection);
                         sCMD.ExecuteNonQuery();
                     }
                 }
@@ -228,7 +228,7 @@ namespace AutoMate.Logging.Targets
                 theEntry.StepNumber
             );
             queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals),
-                new[] { CleanseDbString((theEntry).InstanceId), CleanseDbString((theEntry).StepInstanceId) });
+                new[] { CleanseDbString(theEntry.InstanceId), CleanseDbString(theEntry.StepInstanceId) });
             return queries;
         }
 
@@ -245,7 +245,7 @@ namespace AutoMate.Logging.Targets
                 EventEntryTypeToLegacyResultValue(theEntry.EventType)
             );
             queries[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.TaskExecEvents], columns, vals),
-                new[] { CleanseDbString((theEntry).InstanceId), CleanseDbString((theEntry).StepInstanceId) });
+                new[] { CleanseDbString(theEntry.InstanceId), CleanseDbString(theEntry.StepInstanceId) });
             return queries;
         }
 
@@ -267,12 +267,11 @@ namespace AutoMate.Logging.Targets
 
             columns = "REFEVENT, STEPNUMBER, TASKNAME, TASKFILE, TASKID, RUNNINGTASKID";
             vals = string.Format(
-                "LAST_INSERT_ID(),{1},?,?,?,?",
-                0,
+                "LAST_INSERT_ID(),{0},?,?,?,?",
                 theEntry.StepNumber
             );
             queries[1] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", this.TableNames[TableTypes.Tasks], columns, vals),
-                new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString((theEntry).InstanceId) });
+                new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString(theEntry.InstanceId) });
             
             return queries;
         }

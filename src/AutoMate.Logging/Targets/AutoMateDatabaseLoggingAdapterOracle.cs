@@ -106,10 +106,10 @@ namespace AutoMate.Logging.Targets
 
             var fields = "EVENTCODE, EVENTDATETIME, USERTYPEMESSAGE, RESULTCODE, EVENTTYPE, REMOTE, RESULTTEXT";
             var values = string.Format("{0},'{1}',{2},{3},{4},{5},?", EntryEventTypeToLegacyValue(theEntry.Severity), DateTimeToString(theEntry.EntryDateTime), 0, 0, 2, 0);
-            theInsert[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[AutoMateDatabaseLoggingAdapter.TableTypes.AMEvents], fields, values), new[] { CleanseDbString(theEntry.Message) });
+            theInsert[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[TableTypes.AMEvents], fields, values), new[] { CleanseDbString(theEntry.Message) });
 
             var fields2 = "REFEVENT, STEPNUMBER, TASKNAME, TASKFILE, TASKID, RUNNINGTASKID";
-            var values2 = string.Format("{1},?,?,?,?", 0, theEntry.StepNumber);
+            var values2 = string.Format("{0},?,?,?,?", theEntry.StepNumber);
             theInsert[1] = (string.Format("INSERT INTO {0} ({1}) SELECT {2}_seq.currval, {3} FROM dual;", TableNames[TableTypes.Tasks], fields2, TableNames[TableTypes.AMEvents], values2), // currval is for the sequence, not the table
                 new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString(theEntry.InstanceId) });
 

@@ -40,7 +40,7 @@ namespace AutoMate.Logging.Targets
                  + "taskname nvarchar(50) DEFAULT '' NOT NULL, "
                  + "taskid varchar(50) DEFAULT '' NOT NULL, "
                  + "runningtaskid varchar(50) DEFAULT '' NOT NULL, "
-                 + "taskfile ntext DEFAULT ''" + "NOT NULL, "
+                 + "taskfile ntext DEFAULT '' NOT NULL, "
                  + "tasktag ntext DEFAULT '' NOT NULL, "
                  + "stepnumber integer DEFAULT 0 NOT NULL, "
                  + "steptag ntext DEFAULT '' NOT NULL, "
@@ -65,10 +65,10 @@ namespace AutoMate.Logging.Targets
 
             var fields = "EVENTCODE, EVENTDATETIME, USERTYPEMESSAGE, RESULTCODE, EVENTTYPE, REMOTE, RESULTTEXT";
             var values = string.Format("{0},'{1}',{2},{3},{4},{5},?", EntryEventTypeToLegacyValue(theEntry.Severity), DateTimeToString(theEntry.EntryDateTime), 0, 0, 2, 0);
-            theInsert[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[AutoMateDatabaseLoggingAdapter.TableTypes.AMEvents], fields, values), new[] { CleanseDbString(theEntry.Message) });
+            theInsert[0] = (string.Format("INSERT INTO {0} ({1}) VALUES ({2});", TableNames[TableTypes.AMEvents], fields, values), new[] { CleanseDbString(theEntry.Message) });
 
             var fields2 = "REFEVENT, STEPNUMBER, TASKNAME, TASKFILE, TASKID, RUNNINGTASKID";
-            var values2 = string.Format("{1},?,?,?,?", 0, theEntry.StepNumber);
+            var values2 = string.Format("{0},?,?,?,?", theEntry.StepNumber);
             theInsert[1] = (string.Format("INSERT INTO {0} ({1}) SELECT IDENT_CURRENT('{2}'), {3};", TableNames[TableTypes.Tasks], fields2, TableNames[TableTypes.AMEvents], values2),
                 new[] { CleanseDbString(theEntry.TaskName), string.Empty, CleanseDbString(theEntry.TaskId), CleanseDbString(theEntry.InstanceId) });
 
