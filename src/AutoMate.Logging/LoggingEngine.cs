@@ -70,8 +70,7 @@ namespace AutoMate.Logging
 
         public void Write(string Message)
         {
-            var e = new EventEntry(Message);
-            Write(e);
+            Write(new EventEntry(Message));
         }
 
         public void Write(EventEntry theEntry)

@@ -1,6 +1,6 @@
 namespace AutoMate.Logging.Entry
 {
-    public class AuditEventEntry : Entry.EventEntry
+    public class AuditEventEntry : EventEntry
     {
         public AuditEventEntry()
         {

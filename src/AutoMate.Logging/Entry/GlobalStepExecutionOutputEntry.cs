@@ -5,7 +5,7 @@ using AutoMate.Utilities.v11;
 
 namespace AutoMate.Logging.Entry
 {
-    public class GlobalStepExecutionOutputEntry : Entry.EventEntry
+    public class GlobalStepExecutionOutputEntry : EventEntry
     {
         public string TaskName { get; set; }
         public string TaskFile { get; set; }

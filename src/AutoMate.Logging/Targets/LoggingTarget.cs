@@ -55,8 +55,7 @@ namespace AutoMate.Logging.Targets
 
         public virtual void Dispose()
         {
-            var theArray = TaskOperations.ToArray();
-            Task.WaitAll(theArray);
+            Task.WaitAll(TaskOperations.ToArray());
         }
 
         protected string Obfuscate(string Input)

@@ -40,7 +40,7 @@ namespace AutoMate.Logging.Targets
                         break;
                     }
             }
-            System.Diagnostics.EventLog.WriteEntry(SourceName, theEntry.Message, EventLogMessageType);
+            EventLog.WriteEntry(SourceName, theEntry.Message, EventLogMessageType);
         }
     }
 }
