@@ -25,7 +25,7 @@ namespace AutoMate.Logging.Entry
 
         public override string ToCSVString()
         {
-			StringBuilder outString = new StringBuilder($"{StringUtilities.EscapeStringForCSV(EntryDateTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffK"))}");
+			StringBuilder outString = new StringBuilder(StringUtilities.EscapeStringForCSV(EntryDateTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fffK")));
 			StringUtilities.EscapeAndAddValue(outString, ComputerName);
 			StringUtilities.EscapeAndAddValue(outString, TaskName);
 			StringUtilities.EscapeAndAddValue(outString, EventType.ToString().ToUpper());
