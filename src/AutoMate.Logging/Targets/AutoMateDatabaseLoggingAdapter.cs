@@ -25,8 +25,7 @@ namespace AutoMate.Logging.Targets
         // Values go to the database as command parameters; a missing one is stored as an empty string
         protected string CleanseDbString(string ToCleanse)
         {
-            if (ToCleanse == null) return string.Empty;
-            return ToCleanse;
+            return ToCleanse ?? string.Empty;
         }
 
         public void CreateTablesIfNecessary(OdbcConnection connection)
