@@ -481,6 +481,11 @@ namespace AutoMate.Logging.Core
                                 }
                                 items.Add(sb.ToString());
                                 sb = new System.Text.StringBuilder();
+                                if (c == '\n')
+                                {
+                                    yield return items;
+                                    items = new List<string>();
+                                }
                                 break;
                             }
                         case '\n':
@@ -501,7 +506,7 @@ namespace AutoMate.Logging.Core
                                     sb.Append(c);
                                     c = (char)csv.Read();
                                 }
-                                if (csv.Peek() == -1) sb.Append(c);
+                                if (csv.Peek() == -1 && c != ',' && c != '\r' && c != '\n') sb.Append(c);
                                 items.Add(sb.ToString());
                                 sb = new System.Text.StringBuilder();
                                 if (c == '\n')
@@ -516,6 +521,8 @@ namespace AutoMate.Logging.Core
                                 break;
                             }
                     }
+                // a delimiter right before a line break or the end of the file leaves an empty last field
+                if (c == delimiter && (csv.Peek() == -1 || csv.Peek() == '\r' || csv.Peek() == '\n')) items.Add("");
             }
             if (sb.Length > 0) items.Add(sb.ToString());
             if (items.Count > 0)
