@@ -173,7 +173,7 @@ namespace AutoMate.Logging
                                 m_Buffer.Clear();
                             }
                         }
-                        if (LocalBuffer != null && !m_Stopping)
+                        if (LocalBuffer != null && !m_ImmediateAbort)
                         {
                             m_LogTarget.WriteBuffer(LocalBuffer.ToList());
                             LocalBuffer.Clear();

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -9,6 +10,23 @@ namespace AutoMate.Logging.Tests
 {
     public class LoggingEngineTests
     {
+        // Holds back each buffer written to it until its gate is opened, then counts the entries
+        private class GatedTarget : LoggingTarget
+        {
+            public ManualResetEventSlim Gate = new ManualResetEventSlim(false);
+            public int Written;
+
+            public override void Write(EventEntry theEntry)
+            {
+            }
+
+            public override void WriteBuffer(List<EventEntry> entries)
+            {
+                Gate.Wait();
+                Written += entries.Count;
+            }
+        }
+
         private static LoggingEngine CreateEngine(CacheMetricType cacheMetric, int cacheThreshold, out string path)
         {
             path = Path.Combine(TestFolder.Create(), "task.log");
@@ -77,6 +95,27 @@ namespace AutoMate.Logging.Tests
             dropped.Shutdown(true);
             Assert.Equal(3, CountLines(flushedPath));
             Assert.Equal(0, CountLines(droppedPath));
+        }
+
+        [Fact]
+        public void ShutdownWritesTheBatchTheWriteThreadHasJustTaken()
+        {
+            var target = new GatedTarget { CacheMetric = CacheMetricType.NumberOfEntries, CacheThreshold = 1 };
+            var engine = new LoggingEngine(target);
+            WriteEntries(engine, 1);
+            // a flush that waits on the target keeps the write thread waiting for its turn
+            var flush = new Thread(engine.Flush);
+            flush.Start();
+            Thread.Sleep(300);
+            WriteEntries(engine, 2);
+            var shutdown = new Thread(() => engine.Shutdown());
+            shutdown.Start();
+            Thread.Sleep(300);
+
+            // the write thread takes the two entries after Shutdown has begun
+            target.Gate.Set();
+            Assert.True(shutdown.Join(5000));
+            Assert.Equal(3, target.Written);
         }
     }
 }
