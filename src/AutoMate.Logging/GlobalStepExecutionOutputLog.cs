@@ -9,30 +9,35 @@ namespace AutoMate.Logging
     public static class GlobalStepExecutionOutputLog
     {
         private static LoggingEngine Engine = null;
+        private static readonly object EngineLock = new object();
 
         public static void Write(string TaskId, string InstanceId, string TaskName, string TaskFile, string FunctionName, int StepNumber, string Message)
         {
             if (InfoManager.IsBPA == false) { return; }
 
 
-            if (Engine == null) {
-                try
-                {
-                    var globalStepFullLogFilePath = Path.Combine(InfoManager.GetAgentPath(), "Logs");
-                    globalStepFullLogFilePath = Path.Combine(globalStepFullLogFilePath, "GlobalStepExecutionOutput.log");
-                    
-                    var globalStepDebugLogTarget = new DebugCSVFileLoggingTarget(globalStepFullLogFilePath)
+            // one caller at a time creates the engine, so that no second engine is left running on the same file
+            lock (EngineLock)
+            {
+                if (Engine == null) {
+                    try
                     {
-                        TrimSetting = CSVFileLoggingTarget.TrimType.None,
-                        CacheMetric = CacheMetricType.TimePeriodInSeconds,
-                        CacheThreshold = 1,
-                        MaxFileSize = 200000,
-                    };
-                    Engine = new LoggingEngine(globalStepDebugLogTarget);
-                }
-                catch
-                {
-                    //if Engine cannot be created then just allow the global step output to not be logged for whatever reason
+                        var globalStepFullLogFilePath = Path.Combine(InfoManager.GetAgentPath(), "Logs");
+                        globalStepFullLogFilePath = Path.Combine(globalStepFullLogFilePath, "GlobalStepExecutionOutput.log");
+                    
+                        var globalStepDebugLogTarget = new DebugCSVFileLoggingTarget(globalStepFullLogFilePath)
+                        {
+                            TrimSetting = CSVFileLoggingTarget.TrimType.None,
+                            CacheMetric = CacheMetricType.TimePeriodInSeconds,
+                            CacheThreshold = 1,
+                            MaxFileSize = 200000,
+                        };
+                        Engine = new LoggingEngine(globalStepDebugLogTarget);
+                    }
+                    catch
+                    {
+                        //if Engine cannot be created then just allow the global step output to not be logged for whatever reason
+                    }
                 }
             }
 
