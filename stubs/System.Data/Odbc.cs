@@ -168,7 +168,7 @@ namespace System.Data.Odbc
         }
     }
 
-    public sealed class OdbcCommand
+    public sealed class OdbcCommand : IDisposable
     {
         private readonly string m_CommandText;
         private readonly OdbcConnection m_Connection;
@@ -218,6 +218,11 @@ namespace System.Data.Odbc
         public OdbcDataReader ExecuteReader()
         {
             return new OdbcDataReader(Execute());
+        }
+
+        // Each execution frees its own statement handle, so the command holds nothing to free
+        public void Dispose()
+        {
         }
     }
 

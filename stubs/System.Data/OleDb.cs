@@ -31,7 +31,7 @@ namespace System.Data.OleDb
         }
     }
 
-    public sealed class OleDbCommand
+    public sealed class OleDbCommand : IDisposable
     {
         public OleDbCommand(string CommandText, OleDbConnection Connection)
         {
@@ -47,6 +47,10 @@ namespace System.Data.OleDb
         public OleDbDataReader ExecuteReader()
         {
             throw new InvalidOperationException("ExecuteReader requires an open connection.");
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -37,8 +37,10 @@ namespace AutoMate.Logging.Targets
                     //these are create table statements realizing ODBC connection create might be worthless
                     foreach (var queryToRun in TableDefinitions[table.Key])
                     {
-                        OdbcCommand sCMD = new OdbcCommand(queryToRun, connection);
-                        sCMD.ExecuteNonQuery();
+                        using (OdbcCommand sCMD = new OdbcCommand(queryToRun, connection))
+                        {
+                            sCMD.ExecuteNonQuery();
+                        }
                     }
                 }
             }
@@ -53,8 +55,10 @@ namespace AutoMate.Logging.Targets
                     //these are create table statements realizing ODBC connection create might be worthless
                     foreach (var queryToRun in TableDefinitions[table.Key])
                     {
-                        OleDbCommand sCMD = new OleDbCommand(queryToRun, connection);
-                        sCMD.ExecuteNonQuery();
+                        using (OleDbCommand sCMD = new OleDbCommand(queryToRun, connection))
+                        {
+                            sCMD.ExecuteNonQuery();
+                        }
                     }
                 }
             }
