@@ -212,7 +212,17 @@ namespace AutoMate.Logging.Targets
             // Set to beginning of file
             m_LogFileStream.Seek(0L, SeekOrigin.Begin);
 
-            m_LogFileStream.CopyTo(ArchiveFileStream);
+            try
+            {
+                m_LogFileStream.CopyTo(ArchiveFileStream);
+            }
+            catch
+            {
+                // a failed copy (a full disk) closes the archive file and leaves no part of it behind
+                ArchiveFileStream.Dispose();
+                File.Delete(ArchiveFileName);
+                throw;
+            }
 
             //close our archive streams
             ArchiveFileStream.Close();
