@@ -132,6 +132,8 @@ namespace AutoMate.Logging.Targets
                         throw;
                     else
                     {
+                        // close what was opened before trying again
+                        if (m_LogFileStream != null) m_LogFileStream.Dispose();
                         m_LogFileStream = null;
                         Thread.Sleep(100);
                     }
