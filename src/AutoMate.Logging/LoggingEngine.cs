@@ -155,7 +155,16 @@ namespace AutoMate.Logging
                 }
                 // Write remainder of buffer
                 if (!m_ImmediateAbort)
-                    Flush();
+                {
+                    try
+                    {
+                        Flush();
+                    }
+                    catch (Exception)
+                    {
+                        if (!m_IgnoreWriteExceptions) throw;
+                    }
+                }
             }
             // Determine if we are using a certain number of caches
             if (m_LogTarget.CacheMetric == CacheMetricType.NumberOfEntries)
@@ -175,14 +184,28 @@ namespace AutoMate.Logging
                         }
                         if (LocalBuffer != null && !m_ImmediateAbort)
                         {
-                            m_LogTarget.WriteBuffer(LocalBuffer.ToList());
-                            LocalBuffer.Clear();
+                            try
+                            {
+                                m_LogTarget.WriteBuffer(LocalBuffer.ToList());
+                                LocalBuffer.Clear();
+                            }
+                            catch (Exception)
+                            {
+                                if (!m_IgnoreWriteExceptions) throw;
+                            }
                         }
                     }
                     Thread.Sleep(100);
                 }
                 // Write remainder of buffer
-                Flush();
+                try
+                {
+                    Flush();
+                }
+                catch (Exception)
+                {
+                    if (!m_IgnoreWriteExceptions) throw;
+                }
             }
         }
     }

@@ -10,10 +10,11 @@ namespace AutoMate.Logging.Tests
 {
     public class LoggingEngineTests
     {
-        // Holds back each buffer written to it until its gate is opened, then counts the entries
+        // Holds back each buffer written to it until its gate is opened, then fails as often as asked or counts the entries
         private class GatedTarget : LoggingTarget
         {
             public ManualResetEventSlim Gate = new ManualResetEventSlim(false);
+            public int FailuresLeft;
             public int Written;
 
             public override void Write(EventEntry theEntry)
@@ -23,6 +24,7 @@ namespace AutoMate.Logging.Tests
             public override void WriteBuffer(List<EventEntry> entries)
             {
                 Gate.Wait();
+                if (FailuresLeft-- > 0) throw new IOException("The database is unreachable");
                 Written += entries.Count;
             }
         }
@@ -116,6 +118,20 @@ namespace AutoMate.Logging.Tests
             target.Gate.Set();
             Assert.True(shutdown.Join(5000));
             Assert.Equal(3, target.Written);
+        }
+
+        [Fact]
+        public void AFailedWriteLeavesTheWriteThreadRunning()
+        {
+            var target = new GatedTarget { CacheMetric = CacheMetricType.NumberOfEntries, CacheThreshold = 0, FailuresLeft = 1 };
+            target.Gate.Set();
+            var engine = new LoggingEngine(target);
+            WriteEntries(engine, 1);
+            Thread.Sleep(300);
+            WriteEntries(engine, 2);
+            Thread.Sleep(300);
+            Assert.Equal(2, target.Written);
+            engine.Shutdown();
         }
     }
 }
